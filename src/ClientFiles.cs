@@ -1,0 +1,5 @@
+namespace BravaTor
+{
+    enum FileKind { Patch, Download }
+    enum FileState { Ok, Different, Missing }
+}
