@@ -49,6 +49,8 @@ namespace BravaTor
             FontFamily ff = Fonts.Families.FirstOrDefault(x => x.Name == family);
             if (ff == null) return new Font(fallback, size, style);
             FontStyle s = ff.IsStyleAvailable(style) ? style : FontStyle.Regular;
+            // libgdiplus cannot draw with a private family: on Mono, by the family name that AddFontMemResourceEx made known.
+            if (Type.GetType("Mono.Runtime") != null) return new Font(family, size, s, GraphicsUnit.Point);
             return new Font(ff, size, s, GraphicsUnit.Point);
         }
 
