@@ -13,8 +13,11 @@ namespace BravaTor
     // every action.
     sealed class MainForm : Form
     {
-        // Made absolute so the game starts from the same folder whatever the working folder.
-        static readonly string Root = Path.GetFullPath(Installer.DefaultRoot);
+        // Made absolute so the game starts from the same folder whatever the working folder. Mono
+        // turns each backslash into a slash when it starts a program, so there the root is read
+        // that way too (C:/Jaltario under the working folder), or Play could not find the game.
+        static readonly string Root = Path.GetFullPath(Type.GetType("Mono.Runtime") != null
+            ? Installer.DefaultRoot.Replace('\\', '/') : Installer.DefaultRoot);
 
         static readonly Color Gold = Color.FromArgb(222, 184, 110);
         static readonly Color Text1 = Color.FromArgb(232, 224, 208);
