@@ -107,10 +107,12 @@ namespace BravaTor
                 await Task.Run(() =>
                 {
                     work();
+                    if (!reapplySkin) return;
                     // Updater.Apply takes a skin off when it replaces the art files: put the saved one back.
                     string into = FindFolder();
-                    if (!reapplySkin || into == null) return;
-                    var chosen = skins.FirstOrDefault(x => x.Id == Skins.Chosen(into));
+                    if (into == null) return;
+                    string id = Skins.Chosen(into);
+                    var chosen = skins.FirstOrDefault(x => x.Id == id);
                     if (chosen != null && !chosen.IsDefault) Skins.Apply(into, chosen);
                 });
                 if (status == what) status = null;
