@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Windows.Forms;
 
@@ -19,19 +21,18 @@ namespace BravaTor
             // Headless: apply a skin and report the art files (writes its result to a file).
             if (args.Length >= 4 && args[0] == "--skin")
             {
-                var log = new System.Collections.Generic.List<string>();
+                var log = new List<string>();
                 try
                 {
                     var skins = Skins.Load();
-                    log.Add("skins: " + string.Join(", ", System.Linq.Enumerable.Select(skins, s => s.Id)));
-                    var pick = System.Linq.Enumerable.FirstOrDefault(skins, s => s.Id == args[2])
+                    log.Add("skins: " + string.Join(", ", skins.Select(s => s.Id)));
+                    var pick = skins.FirstOrDefault(s => s.Id == args[2])
                                ?? throw new ArgumentException("no skin " + args[2]);
                     Skins.Apply(args[1], pick);
                     log.Add("applied: " + pick.Id);
                 }
                 catch (Exception ex) { log.Add("ERROR " + ex.GetType().Name + ": " + ex.Message); }
-                foreach (var f in System.Linq.Enumerable.Where(ClientFiles.Build(),
-                                    f => f.Name.StartsWith("gump")))
+                foreach (var f in ClientFiles.Build().Where(f => f.Name.StartsWith("gump")))
                     if (ClientFiles.FindInFolder(args[1], f.Name) != null)
                     { ClientFiles.Check(args[1], f); log.Add(f.Name + "\t" + f.State); }
                 File.WriteAllLines(args[3], log);
@@ -40,10 +41,10 @@ namespace BravaTor
 
             if (args.Length >= 3 && args[0] == "--install")
             {
-                var log = new System.Collections.Generic.List<string>();
+                var log = new List<string>();
                 try { Installer.Install(args[1], (s, p) => { }); log.Add("installed: " + Installer.IsInstalled(args[1])); }
                 catch (Exception ex) { log.Add("ERROR " + ex.GetType().Name + ": " + ex.Message); }
-                System.IO.File.WriteAllLines(args[2], log);
+                File.WriteAllLines(args[2], log);
                 return 0;
             }
 
@@ -53,7 +54,7 @@ namespace BravaTor
             {
                 var files = ClientFiles.Build();
                 foreach (var f in files) ClientFiles.Check(args[1], f);
-                var log = new System.Collections.Generic.List<string> { "download url: " + Updater.BaseUrl };
+                var log = new List<string> { "download url: " + Updater.BaseUrl };
                 try { log.Add("backup: " + Updater.Apply(args[1], Updater.Work(files),
                     (f, p) => { if (p % 25 == 0) log.Add(f.Name + " " + p + "%"); })); }
                 catch (Exception ex) { log.Add("ERROR " + ex.GetType().Name + ": " + ex.Message); }
@@ -71,7 +72,7 @@ namespace BravaTor
             if (args.Length >= 3 && args[0] == "--check")
             {
                 var files = ClientFiles.Build();
-                var report = new System.Collections.Generic.List<string>();
+                var report = new List<string>();
                 foreach (var f in files)
                 {
                     ClientFiles.Check(args[1], f);
