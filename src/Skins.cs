@@ -85,7 +85,7 @@ namespace BravaTor
         {
             string p = StatePath(client);
             if (!File.Exists(p)) return null;
-            var s = System.IO.File.ReadAllLines(p)
+            var s = File.ReadAllLines(p)
                 .Select(l => l.Split(new[] { '=' }, 2)).Where(x => x.Length == 2)
                 .ToDictionary(x => x[0], x => x[1]);
 
@@ -191,7 +191,7 @@ namespace BravaTor
                         fs.Write(payload, 0, plen);
                         BitConverter.GetBytes((int)at).CopyTo(index, entry * 12);
                         BitConverter.GetBytes(plen).CopyTo(index, entry * 12 + 4);
-                        BitConverter.GetBytes((int)((w << 16) | h)).CopyTo(index, entry * 12 + 8);
+                        BitConverter.GetBytes((w << 16) | h).CopyTo(index, entry * 12 + 8);
                     }
                 }
                 File.WriteAllBytes(idx, index);
