@@ -90,9 +90,9 @@ namespace BravaTor
             BeginInvoke((Action)Invalidate);
         }
 
-        static string FindFolder()
+        static string FindFolder(bool isInstalled)
         {
-            return Installer.IsInstalled(Root) ? Installer.ClientDir(Root) : ClientFiles.DetectClientFolder();
+            return isInstalled ? Installer.ClientDir(Root) : ClientFiles.DetectClientFolder();
         }
 
         // Runs an action in the background, shows its error if it fails, then checks again.
@@ -109,7 +109,7 @@ namespace BravaTor
                     work();
                     if (!reapplySkin) return;
                     // Updater.Apply takes a skin off when it replaces the art files: put the saved one back.
-                    string into = FindFolder();
+                    string into = FindFolder(Installer.IsInstalled(Root));
                     if (into == null) return;
                     string id = Skins.Chosen(into);
                     var chosen = skins.FirstOrDefault(x => x.Id == id);
@@ -134,7 +134,7 @@ namespace BravaTor
                 await Task.Run(() =>
                 {
                     isInstalled = Installer.IsInstalled(Root);
-                    found = FindFolder();
+                    found = FindFolder(isInstalled);
                     list = ClientFiles.Build();
                     if (found != null) foreach (var f in list) ClientFiles.Check(found, f);
                     offered = Skins.Load();
